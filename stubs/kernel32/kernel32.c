@@ -31,16 +31,6 @@ typedef struct
 
 typedef struct
 {
-    char *path;
-    uint8_t *file;
-    size_t file_size;
-    Resource *resources;
-    size_t count;
-    size_t capacity;
-} UpdateHandle;
-
-typedef struct
-{
     uint32_t optional;
     uint32_t sections;
     uint16_t section_count;
@@ -49,6 +39,17 @@ typedef struct
     uint32_t section_alignment;
     uint32_t file_alignment;
 } PeLayout;
+
+typedef struct
+{
+    char *path;
+    uint8_t *file;
+    size_t file_size;
+    PeLayout pe;
+    Resource *resources;
+    size_t count;
+    size_t capacity;
+} UpdateHandle;
 
 /* Offsets of the fields of a 40-byte section header. */
 enum { VIRTUAL_SIZE = 8, VIRTUAL_ADDRESS = 12, RAW_SIZE = 16, RAW_POINTER = 20 };
@@ -459,8 +460,7 @@ void *BeginUpdateResource(const uint16_t *path, int32_t delete_existing)
         fclose(stream);
     }
 
-    PeLayout pe;
-    if (handle->file_size == 0 || !read_layout(handle->file, handle->file_size, &pe) || (!delete_existing && !read_resources(handle, &pe)))
+    if (handle->file_size == 0 || !read_layout(handle->file, handle->file_size, &handle->pe) || (!delete_existing && !read_resources(handle, &handle->pe)))
     {
         free_handle(handle);
         return NULL;
@@ -608,9 +608,8 @@ static uint32_t build_section(const UpdateHandle *handle, uint32_t section_rva, 
 
 static int32_t write_update(UpdateHandle *handle)
 {
-    PeLayout pe;
+    PeLayout pe = handle->pe;
     const uint8_t *file = handle->file;
-    read_layout(file, handle->file_size, &pe);
     if (pe.directory_count <= RESOURCE_DIRECTORY)
     {
         return 0;
