@@ -643,13 +643,14 @@ static int32_t write_update(UpdateHandle *handle)
     }
 
     /*
-     * Where the data fits, the section keeps its place and size on disk. Where it outgrows them,
-     * it may grow as the last section, or push a .reloc section that alone follows it.
+     * Where the data fits, the section keeps its place and size on disk, even as the last section.
+     * Where it outgrows them, it may grow as the last section, or push a .reloc section that alone
+     * follows it.
      */
     uint32_t raw_size = align_up(size, pe.file_alignment);
     int last = index == pe.section_count - 1;
     int moves_relocations = 0;
-    if (!last && raw_size <= read32(old_header + RAW_SIZE) && section_rva + size <= read32(old_header + 40 + VIRTUAL_ADDRESS))
+    if (raw_size <= read32(old_header + RAW_SIZE) && (last || section_rva + size <= read32(old_header + 40 + VIRTUAL_ADDRESS)))
     {
         raw_size = read32(old_header + RAW_SIZE);
     }
