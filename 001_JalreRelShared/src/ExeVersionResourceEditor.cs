@@ -62,6 +62,7 @@ public static class ExeVersionResourceEditor
             // The overlay is captured before the resource update rewrites the file, so it can be
             // appended again afterwards.
             var overlay = ReadPeOverlay(exePath);
+            var original = File.ReadAllBytes(exePath);
             var resource = BuildVersionResource(metadata);
             var handle = BeginUpdateResource(exePath, false);
             if (handle == IntPtr.Zero)
@@ -88,12 +89,15 @@ public static class ExeVersionResourceEditor
             }
 
             // The file is cut back to the original overlay offset before the saved bytes are
-            // written there again.
+            // written there again. Where the rewritten image reaches past that offset, the original
+            // file is put back, so the overlay is not lost.
             if (overlay.Data.Length > 0)
             {
                 using var fs = new FileStream(exePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                 if (fs.Length > overlay.Offset)
                 {
+                    fs.SetLength(0);
+                    fs.Write(original, 0, original.Length);
                     return false;
                 }
 

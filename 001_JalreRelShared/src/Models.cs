@@ -11,7 +11,7 @@ public sealed class InstallerConfig
     public string AppName { get; set; } = "Nový program";
     public string Version { get; set; } = "1.0.0";
     public string Author { get; set; } = "";
-    public string DefaultInstallDir { get; set; } = @"C:\\Program Files\\Nový program";
+    public string DefaultInstallDir { get; set; } = @"C:\Program Files\Nový program";
     /// <summary>
     /// Language-specific variants for cs, sk, pl and en sit beside a base value; the same pattern
     /// repeats for titles, shortcut names, captions and folders.

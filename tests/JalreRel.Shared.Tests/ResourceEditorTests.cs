@@ -59,16 +59,18 @@ public sealed class ResourceEditorTests : IDisposable
     }
 
     [Fact]
-    public void VersionStampKeepsAppendedDataOnlyWhereTheResourcesFit()
+    public void VersionStampKeepsAppendedDataAndRefusesWhereTheResourcesOutgrowIt()
     {
         var payload = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
         var metadata = new ExeVersionMetadata { ProductName = "Demo", FileVersion = "3.1" };
 
         // The first stamp grows the resource section, so the data that began after the old image
-        // would be overwritten: the editor reports false.
+        // would be overwritten: the editor reports false and leaves the file as it was.
         var grown = CopyPeFile();
         File.AppendAllBytes(grown, payload);
+        var before = File.ReadAllBytes(grown);
         Assert.False(ExeVersionResourceEditor.TryUpdate(grown, metadata));
+        Assert.Equal(before, File.ReadAllBytes(grown));
 
         // A second stamp fits in the grown section, so the appended data comes back byte for byte.
         var stamped = CopyPeFile();
