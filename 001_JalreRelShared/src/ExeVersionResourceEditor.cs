@@ -61,8 +61,8 @@ public static class ExeVersionResourceEditor
         {
             // The overlay is captured before the resource update rewrites the file, so it can be
             // appended again afterwards.
-            var overlay = ReadPeOverlay(exePath);
             var original = File.ReadAllBytes(exePath);
+            var overlay = ReadPeOverlay(original);
             var resource = BuildVersionResource(metadata);
             var handle = BeginUpdateResource(exePath, false);
             if (handle == IntPtr.Zero)
@@ -118,11 +118,10 @@ public static class ExeVersionResourceEditor
     /// Finds where the raw data of the last section ends; everything after that is the overlay. Any
     /// parse failure gives an empty result, and then nothing is re-appended.
     /// </summary>
-    private static PeOverlayInfo ReadPeOverlay(string exePath)
+    private static PeOverlayInfo ReadPeOverlay(byte[] bytes)
     {
         try
         {
-            var bytes = File.ReadAllBytes(exePath);
             if (bytes.Length < 64 || bytes[0] != 'M' || bytes[1] != 'Z')
             {
                 return new PeOverlayInfo();
