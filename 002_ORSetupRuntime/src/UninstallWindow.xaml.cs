@@ -130,7 +130,7 @@ namespace ORSetupRuntime
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(ex.Message, T("Chyba", "Chyba", "Błąd", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, T("Chyba", "Chyba", "Błąd", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                 CancelButton.IsEnabled = true;
                 UninstallButton.IsEnabled = true;
                 ProgressPanel.Visibility = Visibility.Collapsed;
@@ -371,7 +371,7 @@ Remove-Item -LiteralPath '{safeScript}' -Force -ErrorAction SilentlyContinue
         {
             try
             {
-                using var key = Microsoft.Win32.Registry.CurrentUser
+                using var key = Registry.CurrentUser
                     .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
                 object? value = key?.GetValue("AppsUseLightTheme");
                 // Windows stores 0 for dark mode; a missing or unreadable value counts as light.
