@@ -204,7 +204,7 @@ namespace ORSetupRuntime
                 path = path.Trim().Replace("Počítač\\", "", StringComparison.OrdinalIgnoreCase);
                 var parts = path.Split(new[] { '\\' }, 2);
                 if (parts.Length != 2) return;
-                RegistryKey root = parts[0].ToUpperInvariant() switch
+                RegistryKey? root = parts[0].ToUpperInvariant() switch
                 {
                     "HKEY_CURRENT_USER" or "HKCU" => Registry.CurrentUser,
                     "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
