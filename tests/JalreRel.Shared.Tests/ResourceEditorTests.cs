@@ -42,7 +42,7 @@ public sealed class ResourceEditorTests : IDisposable
         foreach (var language in new[] { 0, 1033 })
         {
             var version = resources[(RtVersion, 1, language)];
-            var fixedInfo = IndexOf(version, BitConverter.GetBytes(0xFEEF04BDu));
+            var fixedInfo = version.AsSpan().IndexOf(BitConverter.GetBytes(0xFEEF04BDu));
             Assert.Equal((2u << 16) | 5u, BitConverter.ToUInt32(version, fixedInfo + 8));
             Assert.Equal(7u << 16, BitConverter.ToUInt32(version, fixedInfo + 12));
             var text = Encoding.Unicode.GetString(version);
@@ -138,7 +138,7 @@ public sealed class ResourceEditorTests : IDisposable
     }
 
     /// <summary>
-    /// Writes an .ico: the ICONDIR header, one 16-byte entry an image with the given byte count,
+    /// Writes an .ico: the ICONDIR header, one 16-byte entry per image with the given byte count,
     /// then the images one after another.
     /// </summary>
     private string WriteIcon(byte[][] images, int[] declaredSizes)
@@ -201,18 +201,5 @@ public sealed class ResourceEditorTests : IDisposable
             var entry = offset + 16 + (8 * i);
             yield return (BitConverter.ToInt32(directory, entry), BitConverter.ToInt32(directory, entry + 4) & 0x7FFFFFFF);
         }
-    }
-
-    private static int IndexOf(byte[] data, byte[] pattern)
-    {
-        for (var i = 0; i + pattern.Length <= data.Length; i++)
-        {
-            if (data.AsSpan(i, pattern.Length).SequenceEqual(pattern))
-            {
-                return i;
-            }
-        }
-
-        return -1;
     }
 }
