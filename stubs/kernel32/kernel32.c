@@ -633,6 +633,7 @@ static int32_t write_update(UpdateHandle *handle)
 
     qsort(handle->resources, handle->count, sizeof(Resource), compare_resources);
     const uint8_t *old_header = section_header(file, &pe, index);
+    const uint8_t *next_header = old_header + 40;
     uint32_t section_rva = read32(old_header + VIRTUAL_ADDRESS);
     uint32_t raw_pointer = read32(old_header + RAW_POINTER);
     uint8_t *section = NULL;
@@ -650,13 +651,13 @@ static int32_t write_update(UpdateHandle *handle)
     uint32_t raw_size = align_up(size, pe.file_alignment);
     int last = index == pe.section_count - 1;
     int moves_relocations = 0;
-    if (raw_size <= read32(old_header + RAW_SIZE) && (last || section_rva + size <= read32(old_header + 40 + VIRTUAL_ADDRESS)))
+    if (raw_size <= read32(old_header + RAW_SIZE) && (last || section_rva + size <= read32(next_header + VIRTUAL_ADDRESS)))
     {
         raw_size = read32(old_header + RAW_SIZE);
     }
     else if (!last)
     {
-        moves_relocations = index == pe.section_count - 2 && memcmp(old_header + 40, ".reloc\0", 8) == 0;
+        moves_relocations = index == pe.section_count - 2 && memcmp(next_header, ".reloc\0", 8) == 0;
         if (!moves_relocations)
         {
             free(section);
@@ -664,9 +665,8 @@ static int32_t write_update(UpdateHandle *handle)
         }
     }
 
-    const uint8_t *relocation_header = old_header + 40;
-    uint32_t relocation_raw = moves_relocations ? read32(relocation_header + RAW_SIZE) : 0;
-    uint32_t old_relocation_rva = moves_relocations ? read32(relocation_header + VIRTUAL_ADDRESS) : 0;
+    uint32_t relocation_raw = moves_relocations ? read32(next_header + RAW_SIZE) : 0;
+    uint32_t old_relocation_rva = moves_relocations ? read32(next_header + VIRTUAL_ADDRESS) : 0;
     uint32_t new_relocation_rva = align_up(section_rva + size, pe.section_alignment);
     new_relocation_rva = new_relocation_rva > old_relocation_rva ? new_relocation_rva : old_relocation_rva;
 
@@ -685,7 +685,7 @@ static int32_t write_update(UpdateHandle *handle)
     }
 
     uint8_t *out = calloc(out_size, 1);
-    if (out == NULL || (moves_relocations && (size_t)read32(relocation_header + RAW_POINTER) + relocation_raw > handle->file_size))
+    if (out == NULL || (moves_relocations && (size_t)read32(next_header + RAW_POINTER) + relocation_raw > handle->file_size))
     {
         free(out);
         free(section);
@@ -703,7 +703,7 @@ static int32_t write_update(UpdateHandle *handle)
     write32(out + pe.directories + RESOURCE_DIRECTORY * 8 + 4, size);
     if (moves_relocations)
     {
-        memcpy(out + raw_pointer + raw_size, file + read32(relocation_header + RAW_POINTER), relocation_raw);
+        memcpy(out + raw_pointer + raw_size, file + read32(next_header + RAW_POINTER), relocation_raw);
         write32(header + 40 + RAW_POINTER, raw_pointer + raw_size);
         write32(header + 40 + VIRTUAL_ADDRESS, new_relocation_rva);
         uint8_t *relocations = out + pe.directories + RELOCATION_DIRECTORY * 8;
